@@ -142,7 +142,9 @@ namespace Suit_Adder
                 catch
                 {
                     // Keeps asking until a language loads; the answer is saved to lang.txt only
-                    // after a successful load, so a bad entry is never remembered.
+                    // after a successful load, so a bad entry is never remembered. A remembered
+                    // language that fails to load is asked again.
+                    lang = null;
                     while (lang == null)
                     {
                         Console.WriteLine(

@@ -114,5 +114,9 @@ public class SuitAdderTests
 
         Assert.DoesNotContain("What Language", Start(null, Stubs + "/suits/blue.suit"));
         Assert.Equal("blue", (string)JsonNode.Parse(Asset("localization/localization_all.localization", 5))["SUIT_blue"]);
+
+        Console.SetIn(new StringReader("fr\n"));
+        Assert.Contains("Suit Added Succesfully", Start("xx", Stubs + "/suits/blue.suit"));
+        Assert.Equal("fr", File.ReadAllText(game + "/run/lang.txt"));
     }
 }
