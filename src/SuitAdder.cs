@@ -13,10 +13,10 @@ namespace Suit_Adder
 {
     public static partial class SuitAdder
     {
-        private static ConfigFile cnf33 = new ConfigFile();
-        private static ConfigFile cnf37 = new ConfigFile();
-        private static ConfigFile cnf38 = new ConfigFile();
-        private static ConfigFile cnf39 = new ConfigFile();
+        private static ConfigFile progressionConfig = new ConfigFile();
+        private static ConfigFile itemLoadoutListConfig = new ConfigFile();
+        private static ConfigFile vanityListConfig = new ConfigFile();
+        private static ConfigFile vanityListLaunchConfig = new ConfigFile();
         private static LocalizationFile loc = new LocalizationFile();
 
         private static string currDir;
@@ -105,24 +105,24 @@ namespace Suit_Adder
                 // instead of replacing them; otherwise the stock file is extracted from the
                 // archive.
                 if (ArchiveDirectory.Toc.archiveFileArray.Select(a => a.FileName).Contains("Suits\\base1"))
-                    cnf33.LoadFile(arcPath + "Suits\\base1", false);
+                    progressionConfig.LoadFile(arcPath + "Suits\\base1", false);
                 else
-                    cnf33.LoadBytes(dir.ExtractFile("configs/system/system_progression.config"));
+                    progressionConfig.LoadBytes(dir.ExtractFile("configs/system/system_progression.config"));
 
                 if (ArchiveDirectory.Toc.archiveFileArray.Select(a => a.FileName).Contains("Suits\\base2"))
-                    cnf37.LoadFile(arcPath + "Suits\\base2", false);
+                    itemLoadoutListConfig.LoadFile(arcPath + "Suits\\base2", false);
                 else
-                    cnf37.LoadBytes(dir.ExtractFile("configs/masteritemloadoutlist/masteritemloadoutlist.config"));
+                    itemLoadoutListConfig.LoadBytes(dir.ExtractFile("configs/masteritemloadoutlist/masteritemloadoutlist.config"));
 
                 if (ArchiveDirectory.Toc.archiveFileArray.Select(a => a.FileName).Contains("Suits\\base3"))
-                    cnf38.LoadFile(arcPath + "Suits\\base3", false);
+                    vanityListConfig.LoadFile(arcPath + "Suits\\base3", false);
                 else
-                    cnf38.LoadBytes(dir.ExtractFile("configs/vanitymasterlist/vanitymasterlist.config"));
+                    vanityListConfig.LoadBytes(dir.ExtractFile("configs/vanitymasterlist/vanitymasterlist.config"));
 
                 if (ArchiveDirectory.Toc.archiveFileArray.Select(a => a.FileName).Contains("Suits\\base4"))
-                    cnf39.LoadFile(arcPath + "Suits\\base4", false);
+                    vanityListLaunchConfig.LoadFile(arcPath + "Suits\\base4", false);
                 else
-                    cnf39.LoadBytes(dir.ExtractFile("configs/vanitymasterlist/vanitymasterlistlaunch.config"));
+                    vanityListLaunchConfig.LoadBytes(dir.ExtractFile("configs/vanitymasterlist/vanitymasterlistlaunch.config"));
 
                 var l = new DirectoryInfo(arcPath + "Suits\\languages");
                 if (!l.Exists)
@@ -199,7 +199,7 @@ namespace Suit_Adder
                 // The chunk map is read after the delete, so it comes from the index entry and not
                 // from the removed file.
                 var chunkM1 = dir.GetChunkMap("Suits\\base1");
-                dir.AppendDatFile("configs\\system\\system_progression.config", "Suits\\base1", cnf33, chunkM1, 0);
+                dir.AppendDatFile("configs\\system\\system_progression.config", "Suits\\base1", progressionConfig, chunkM1, 0);
 
                 try
                 {
@@ -210,7 +210,7 @@ namespace Suit_Adder
                 }
 
                 var chunkM2 = dir.GetChunkMap("Suits\\base2");
-                dir.AppendDatFile("configs\\masteritemloadoutlist\\masteritemloadoutlist.config", "Suits\\base2", cnf37, chunkM2, 0);
+                dir.AppendDatFile("configs\\masteritemloadoutlist\\masteritemloadoutlist.config", "Suits\\base2", itemLoadoutListConfig, chunkM2, 0);
 
                 try
                 {
@@ -221,7 +221,7 @@ namespace Suit_Adder
                 }
 
                 var chunkM3 = dir.GetChunkMap("Suits\\base3");
-                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlist.config", "Suits\\base3", cnf38, chunkM3, 0);
+                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlist.config", "Suits\\base3", vanityListConfig, chunkM3, 0);
 
                 try
                 {
@@ -232,7 +232,7 @@ namespace Suit_Adder
                 }
 
                 var chunkM4 = dir.GetChunkMap("Suits\\base4");
-                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlistlaunch.config", "Suits\\base4", cnf39, chunkM4, 0);
+                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlistlaunch.config", "Suits\\base4", vanityListLaunchConfig, chunkM4, 0);
 
                 try
                 {

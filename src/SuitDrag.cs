@@ -42,7 +42,7 @@ namespace Suit_Adder
                 ArchiveDirectory.Toc.SetAsset(info[i + 20], BitConverter.ToUInt64(info, i + 12), archive,
                     BitConverter.ToUInt32(info, i), BitConverter.ToUInt32(info, i + 8));
 
-            var items = cnf33.Root["TechWebLists"].AsArray().First(l => (string)l["Description"] == "Suits")["TechWebItems"].AsArray();
+            var items = progressionConfig.Root["TechWebLists"].AsArray().First(l => (string)l["Description"] == "Suits")["TechWebItems"].AsArray();
             if (!items.Any(t => (string)t["Name"] == "SUIT_" + id))
             {
                 items.Add(new JsonObject
@@ -56,10 +56,10 @@ namespace Suit_Adder
                     ["SkillItem"] = "configs\\equipment\\equip_techweb_suit_" + id + ".config",
                     ["UnhideByItem"] = "configs\\equipment\\equip_techweb_suit_" + id + ".config"
                 });
-                cnf33.Root["UnlockForFree"].AsArray().Add("SUIT_" + id);
+                progressionConfig.Root["UnlockForFree"].AsArray().Add("SUIT_" + id);
             }
 
-            var loadouts = cnf37.Root["ItemLoadoutCategoryList"].AsArray().First(c => (string)c["Category"] == "kVanity")["ItemLoadoutConfigs"].AsArray();
+            var loadouts = itemLoadoutListConfig.Root["ItemLoadoutCategoryList"].AsArray().First(c => (string)c["Category"] == "kVanity")["ItemLoadoutConfigs"].AsArray();
             var loadout = "configs\\masteritemloadoutlist\\itemloadout_spiderman_" + id + ".config";
             if (!loadouts.Any(c => (string)c == loadout))
                 loadouts.Add(loadout);
