@@ -21,7 +21,7 @@ namespace Suit_Adder
 
         private static string currDir;
         private static ArchiveDirectory dir;
-        private static DirectoryInfo di;
+        private static DirectoryInfo tmpDir;
         private static string arcPath;
 
         [STAThread]
@@ -46,11 +46,11 @@ namespace Suit_Adder
 
             try
             {
-                di = new DirectoryInfo(currDir + "\\tmp");
+                tmpDir = new DirectoryInfo(currDir + "\\tmp");
 
                 // A leftover tmp folder from an earlier run is cleared before starting.
-                if (di.Exists)
-                    di.Delete(true);
+                if (tmpDir.Exists)
+                    tmpDir.Delete(true);
 
                 try
                 {
@@ -96,9 +96,9 @@ namespace Suit_Adder
 
                 // The tmp folder is hidden while work runs, and the finally block removes it
                 // whether the run succeeds or fails.
-                di.Create();
-                if ((di.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
-                    di.Attributes |= FileAttributes.Hidden;
+                tmpDir.Create();
+                if ((tmpDir.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
+                    tmpDir.Attributes |= FileAttributes.Hidden;
 
                 // The four config files are loaded from the earlier merged copy under Suits when
                 // the index already lists one, so new suits stack on previously installed suits
@@ -124,9 +124,9 @@ namespace Suit_Adder
                 else
                     vanityListLaunchConfig.LoadBytes(dir.ExtractFile("configs/vanitymasterlist/vanitymasterlistlaunch.config"));
 
-                var l = new DirectoryInfo(arcPath + "Suits\\languages");
-                if (!l.Exists)
-                    l.Create();
+                var languagesDir = new DirectoryInfo(arcPath + "Suits\\languages");
+                if (!languagesDir.Exists)
+                    languagesDir.Create();
 
                 string lang = null;
                 try
