@@ -27,7 +27,7 @@ namespace Suit_Adder
         [STAThread]
         private static void Main(string[] args)
         {
-            Console.WriteLine($"The Tool made by Jordan Pike\n");
+            Console.WriteLine("The Tool made by Jordan Pike\n");
             currDir = Directory.GetCurrentDirectory();
 
             var instSuits = new DirectoryInfo(currDir + "\\InstalledSuits");
@@ -198,8 +198,7 @@ namespace Suit_Adder
 
                 // The chunk map is read after the delete, so it comes from the index entry and not
                 // from the removed file.
-                var chunkM1 = dir.GetChunkMap("Suits\\base1");
-                dir.AppendDatFile("configs\\system\\system_progression.config", "Suits\\base1", progressionConfig, chunkM1, 0);
+                dir.AppendDatFile("configs\\system\\system_progression.config", "Suits\\base1", progressionConfig, dir.GetChunkMap("Suits\\base1"), 0);
 
                 try
                 {
@@ -209,8 +208,7 @@ namespace Suit_Adder
                 {
                 }
 
-                var chunkM2 = dir.GetChunkMap("Suits\\base2");
-                dir.AppendDatFile("configs\\masteritemloadoutlist\\masteritemloadoutlist.config", "Suits\\base2", itemLoadoutListConfig, chunkM2, 0);
+                dir.AppendDatFile("configs\\masteritemloadoutlist\\masteritemloadoutlist.config", "Suits\\base2", itemLoadoutListConfig, dir.GetChunkMap("Suits\\base2"), 0);
 
                 try
                 {
@@ -220,8 +218,7 @@ namespace Suit_Adder
                 {
                 }
 
-                var chunkM3 = dir.GetChunkMap("Suits\\base3");
-                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlist.config", "Suits\\base3", vanityListConfig, chunkM3, 0);
+                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlist.config", "Suits\\base3", vanityListConfig, dir.GetChunkMap("Suits\\base3"), 0);
 
                 try
                 {
@@ -231,8 +228,7 @@ namespace Suit_Adder
                 {
                 }
 
-                var chunkM4 = dir.GetChunkMap("Suits\\base4");
-                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlistlaunch.config", "Suits\\base4", vanityListLaunchConfig, chunkM4, 0);
+                dir.AppendDatFile("configs\\vanitymasterlist\\vanitymasterlistlaunch.config", "Suits\\base4", vanityListLaunchConfig, dir.GetChunkMap("Suits\\base4"), 0);
 
                 try
                 {
@@ -242,10 +238,9 @@ namespace Suit_Adder
                 {
                 }
 
-                var chunkM5 = dir.GetChunkMap("Suits\\languages\\base_" + lang);
                 // The localization file is kept per language under base_<lang>, so switching
                 // language starts from that language's stock text.
-                dir.AppendDatFile("localization\\localization_all.localization", "Suits\\languages\\base_" + lang, loc, chunkM5, loc.LanguageGroup);
+                dir.AppendDatFile("localization\\localization_all.localization", "Suits\\languages\\base_" + lang, loc, dir.GetChunkMap("Suits\\languages\\base_" + lang), loc.LanguageGroup);
 
                 // The index is saved last, only after all five files have been appended, so an
                 // exception earlier leaves the index on disk unchanged.
